@@ -367,7 +367,7 @@ namespace org.fentetix.cmcf.aum.bootstrap.cloner
             if (!spawnerFile.Exists)
             {
                 // Thrown before any start is tried.
-                throw new Exception("Application spawner could be found at " + spawnerPath + ".");
+                throw new Exception("Application spawner could not be found at " + spawnerPath + ".");
             }
 
             try
@@ -386,7 +386,7 @@ namespace org.fentetix.cmcf.aum.bootstrap.cloner
             {
                 // Any start failure is rethrown as a plain Exception with the original type and
                 // message in the text.
-                throw new Exception("Application spawner " + spawnerPath + "could be started." + System.Environment.NewLine + e.GetType().Name + ": "+ e.Message);
+                throw new Exception("Application spawner " + spawnerPath + " could not be started." + System.Environment.NewLine + e.GetType().Name + ": "+ e.Message);
             }
         }
 

@@ -1,0 +1,11 @@
+using System;
+
+namespace org.fentetix.cmcf.aum.dm
+{
+    public class DestinationDriveOutOfSpaceException : Exception
+    {
+        public DestinationDriveOutOfSpaceException(String message) : base(message)
+        {
+        }
+    }
+}
