@@ -22,7 +22,6 @@ namespace org.fentetix.cmcf.aum.bootstrap.clonespawner
 
             ProcessStartInfo startInfo = new ProcessStartInfo(args[1]);
             startInfo.UseShellExecute = false;
-            startInfo.WorkingDirectory = Environment.CurrentDirectory;
             Process.Start(startInfo);
         }
 

@@ -133,7 +133,6 @@ namespace org.fentetix.cmcf.aum.dm
             File.Copy(Path.Combine(UpdateDirectory, DOWNLOADED_MANIFEST_FILENAME), Path.Combine(clientRoot, AUMConstants.INSTALLED_MANIFEST_FILENAME), true);
             FileUtilities.deleteFileAggressive(Path.Combine(mySaveFileDirectory, DEFAULT_UPDATE_DOWNLOADS_SAVEFILE));
             myCurrentManifest = null;
-            reportGeneralUpdateMessage("Update installed.");
         }
 
         /**
@@ -144,8 +143,7 @@ namespace org.fentetix.cmcf.aum.dm
             String metaManifestURL = ConfigFile.SelectedConfiguration.MetaManifestURL;
             if (!String.IsNullOrEmpty(metaManifestURL))
             {
-                List<String> downloaded;
-                download(metaManifestURL, Path.Combine(myAumPath, ConfigFile.StagingDirectory), DEFAULT_STAGING_DOWNLOADS_SAVEFILE, out downloaded);
+                download(metaManifestURL, Path.Combine(myAumPath, ConfigFile.StagingDirectory), DEFAULT_STAGING_DOWNLOADS_SAVEFILE, out _);
             }
         }
 

@@ -17,7 +17,6 @@ namespace org.fentetix.cmcf.aum.gui
         {
             Text = "Updating";
             ClientSize = new System.Drawing.Size(400, 70);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
             myMessageLabel.SetBounds(10, 10, 380, 20);
             myProgressBar.SetBounds(10, 38, 380, 20);
             Controls.Add(myMessageLabel);
