@@ -206,19 +206,19 @@ namespace org.fentetix.cmcf.aum.bootstrap.cloner
                 myLog.Error("Creating fake manifest from existing directory contents.");
                 manifest = new Manifest();
                 DirectoryInfo dirInfo = new DirectoryInfo(myBootstrapPath);
-                foreach (FileInfo b in dirInfo.GetFiles())
+                foreach (FileInfo file in dirInfo.GetFiles())
                 {
                     bool overwrite = true;
                     // Files ending in .conf or .config get overwrite = false, which the comparison
                     // makes case-insensitive. Every other file is marked to be overwritten.
-                    if (b.Extension.ToLower() == ".conf"
-                        || b.Extension.ToLower() == ".config")
+                    if (file.Extension.ToLower() == ".conf"
+                        || file.Extension.ToLower() == ".config")
                     {
                         overwrite = false;
                     }
                     // Without a manifest, entries carry only the name and overwrite flag, with an
                     // empty hash, a size of 0 and -1.
-                    FileEntry fakeFileEntry = new FileEntry(b.Name, "", 0, "", "", -1, false, overwrite);
+                    FileEntry fakeFileEntry = new FileEntry(file.Name, "", 0, "", "", -1, false, overwrite);
                     manifest.UpdateList.Files.Add(fakeFileEntry);
                     myLog.Debug(" Added fake entry for file " + fakeFileEntry.Name + ", ovewrite = " + fakeFileEntry.Overwrite);
                 }
