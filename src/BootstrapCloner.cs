@@ -79,8 +79,7 @@ namespace org.fentetix.cmcf.aum.bootstrap.cloner
         public void updateBootstrap(IAUMInterface aumManager, AUMDownloaderForm downloaderForm)
         {
             myLog.Debug("Checking for clone directory and making directory if not present.");
-            bool exists = Directory.Exists(ClonePath);
-            if (!exists)
+            if (!Directory.Exists(ClonePath))
             {
                 Directory.CreateDirectory(ClonePath);
             }
@@ -261,8 +260,7 @@ namespace org.fentetix.cmcf.aum.bootstrap.cloner
             /* Round 3 - We have enough space, start doing the files by copying. */
             myLog.Debug("Disk space okay.");
             myLog.Debug("Checking for clone directory and making directory if not present.");
-            bool exists = Directory.Exists(ClonePath);
-            if (!exists)
+            if (!Directory.Exists(ClonePath))
             {
                 Directory.CreateDirectory(ClonePath);
             }
@@ -379,7 +377,7 @@ namespace org.fentetix.cmcf.aum.bootstrap.cloner
                 createProcess.Arguments = string.Format("{0} \"{1}\"", Process.GetCurrentProcess().Id, applicationExecutable);
                 createProcess.CreateNoWindow = true;
                 createProcess.UseShellExecute = false;
-                Process runningProcess = Process.Start(createProcess);
+                Process.Start(createProcess);
                 myLog.Debug("Started clonespawner executable with arguments: " + createProcess.Arguments);
             }
             catch (Exception e)
