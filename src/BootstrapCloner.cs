@@ -30,8 +30,7 @@ namespace org.fentetix.cmcf.aum.bootstrap.cloner
 
         private const int CLONE_MAX_TERMINATE_WAIT_LENGTH_MS = 15000;
         /// <summary>
-        /// C# constants may refer to ones declared later, so this is 15000 / 30 = 500 ms between
-        /// checks.
+        /// 15000 / 30 = 500 ms between checks.
         /// </summary>
         private const int CLONE_WAIT_CHECK_INTERVAL_MS = CLONE_MAX_TERMINATE_WAIT_LENGTH_MS / CLONE_MAX_WAIT_CYCLES;
         private const int CLONE_MAX_WAIT_CYCLES = 30;
@@ -169,8 +168,8 @@ namespace org.fentetix.cmcf.aum.bootstrap.cloner
             // directories. This keeps them apart from the main application's downloads.
             clonedConfig.UpdateDirectory = Path.Combine(clonedConfig.UpdateDirectory, CLONE_DOWNLOADS_SUBDIRECTORY);
             clonedConfig.StagingDirectory = Path.Combine(clonedConfig.StagingDirectory, CLONE_DOWNLOADS_SUBDIRECTORY);
-            // The clone's client root is its own folder, so the self-update installs into the
-            // clone.
+            // "." is the working directory, the launcher's folder, so the self-update installs
+            // there and is then cloned.
             clonedConfig.ClientApplicationRoot = ".";
 
             // Takes the launcher's own manifest and version URLs from the main configuration, not
